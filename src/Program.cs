@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Xml;
+
+namespace ViewNzb
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            if (args.Length == 0)
+            {
+                Console.WriteLine("No file specified");
+                return;
+            }
+            bool showFiles = false;
+            if (args.Length >= 2 && args[1].Equals("-f"))
+            {
+                showFiles = true;
+            }
+
+            FileAttributes attr = File.GetAttributes(args[0]);
+            FileInfo[] files = null;
+
+            if ((attr & FileAttributes.Directory) == FileAttributes.Directory)
+            {
+                DirectoryInfo folder = new DirectoryInfo(args[0]);
+                if (folder.Exists)
+                {
+                    files = folder.GetFiles("*.nzb.gz");
+                }
+            }
+            else
+            {
+                FileInfo file = new FileInfo(args[0]);
+                if (file.Exists)
+                {
+                    files = new FileInfo[] { file };
+                }
+            }
+            if (files == null)
+            {
+                Console.WriteLine("Error in path, not found.");
+                return;
+            }
+
+            for (int idx = 0; idx < files.Length; idx++ )
+            {
+                string fileData = "";
+                using (Stream decompressedFileStream = new MemoryStream())
+                {
+                    using (Stream fileStream = File.OpenRead(files[idx].FullName))
+                    {
+                        using (Stream gzipStream = new GZipStream(fileStream, CompressionMode.Decompress))
+                        {
+                            gzipStream.CopyTo(decompressedFileStream);
+                            decompressedFileStream.Flush();
+                            decompressedFileStream.Position = 0;
+                            using (StreamReader reader = new StreamReader(decompressedFileStream))
+                            {
+
+                                fileData = new StreamReader(decompressedFileStream).ReadToEnd();
+                                printNzbInfo(files[idx].Name, showFiles, fileData);
+                            }
+                        }
+                    }
+                }                
+            }
+        }
+
+        static void printNzbInfo(string baseFileName, bool showFiles, string fileData)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.XmlResolver = null;
+            doc.LoadXml(fileData);
+            XmlNodeList metaNode = doc.SelectNodes("//nzb/head/meta");
+            string nzbTitle = "";
+
+            foreach (XmlNode x in metaNode)
+            {
+                if ((x.Attributes["type"] != null) && (x.Attributes["type"].Value == "title"))
+                {
+                    nzbTitle = x.InnerText;
+                }
+                else if ((x.Attributes["type"] != null) && (x.Attributes["type"].Value == "x-file-count"))
+                {
+                    string numFiles = x.InnerText;
+                }
+            }
+            
+            XmlNodeList fileNode = doc.DocumentElement.SelectNodes("//nzb/file");
+            string fileInfoList = "";
+            long totalFileSize = 0;
+            string groupName = "";
+            foreach (XmlNode x in fileNode)
+            {
+                XmlNodeList groupList = x.SelectNodes("groups/group");
+                XmlNode groupNode = groupList[0];
+                groupName = groupNode.InnerText;
+                string fileName = "";
+                if (x.Attributes["x-file-name"] != null)
+                {
+                    fileName = x.Attributes["x-file-name"].Value;
+                }
+
+                string fileNumber = "";
+                if (x.Attributes["x-file-number"] != null)
+                {
+                    fileNumber = x.Attributes["x-file-number"].Value;
+                }
+
+                string fileCount = "";
+                if (x.Attributes["x-part-count"] != null)
+                {
+                    fileCount = x.Attributes["x-part-count"].Value;
+                }
+
+                XmlNodeList segmentList = x.SelectNodes("segments/segment");
+                long fileSize = 0;
+                foreach (XmlNode s in segmentList)
+                {
+                    if (s.Attributes["bytes"] != null)
+                    {
+                        fileSize += long.Parse(s.Attributes["bytes"].Value);
+                    }
+                }
+                if (showFiles)
+                {
+                    fileInfoList += "\t" + fileNumber + "\t" + fileName + "\t" + fileCount + "\t" + fileSize.ToString("N0") + "\r\n";
+                }
+                totalFileSize += fileSize;
+
+            }
+            Console.WriteLine(nzbTitle+"\t"+groupName+"\t"+totalFileSize.ToString("N0")+"\t"+baseFileName);
+            if (showFiles)
+            {
+                Console.WriteLine(fileInfoList);
+            }
+        }
+    }
+}
