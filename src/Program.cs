@@ -21,10 +21,9 @@ namespace ViewNzb
                 showFiles = true;
             }
 
-            FileAttributes attr = File.GetAttributes(args[0]);
             FileInfo[] files = null;
 
-            if ((attr & FileAttributes.Directory) == FileAttributes.Directory)
+            if (Directory.Exists(args[0]))
             {
                 DirectoryInfo folder = new DirectoryInfo(args[0]);
                 if (folder.Exists)
