@@ -74,7 +74,9 @@ namespace ViewNzb
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             doc.LoadXml(fileData);
-            XmlNodeList metaNode = doc.SelectNodes("//nzb/head/meta");
+            XmlNamespaceManager nzbNamespace = new XmlNamespaceManager(doc.NameTable);
+            nzbNamespace.AddNamespace("n", doc.DocumentElement.NamespaceURI);
+            XmlNodeList metaNode = doc.SelectNodes("//n:nzb/n:head/n:meta", nzbNamespace);
             string nzbTitle = "";
 
             foreach (XmlNode x in metaNode)
@@ -89,13 +91,13 @@ namespace ViewNzb
                 }
             }
             
-            XmlNodeList fileNode = doc.DocumentElement.SelectNodes("//nzb/file");
+            XmlNodeList fileNode = doc.DocumentElement.SelectNodes("//n:nzb/n:file", nzbNamespace);
             string fileInfoList = "";
             long totalFileSize = 0;
             string groupName = "";
             foreach (XmlNode x in fileNode)
             {
-                XmlNodeList groupList = x.SelectNodes("groups/group");
+                XmlNodeList groupList = x.SelectNodes("n:groups/n:group", nzbNamespace);
                 XmlNode groupNode = groupList[0];
                 groupName = groupNode.InnerText;
                 string fileName = "";
@@ -116,7 +118,7 @@ namespace ViewNzb
                     fileCount = x.Attributes["x-part-count"].Value;
                 }
 
-                XmlNodeList segmentList = x.SelectNodes("segments/segment");
+                XmlNodeList segmentList = x.SelectNodes("n:segments/n:segment", nzbNamespace);
                 long fileSize = 0;
                 foreach (XmlNode s in segmentList)
                 {

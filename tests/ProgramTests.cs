@@ -61,6 +61,10 @@ namespace ViewNzb.Tests
             string path = WriteNzb("first.nzb.gz", FirstNzb);
 
             Assert.Equal(FirstLine + Environment.NewLine, Run(path));
+
+            string standard = WriteNzb("standard.nzb.gz",
+                FirstNzb.Replace("<nzb>", "<nzb xmlns=\"http://www.newzbin.com/DTD/2003/nzb\">"));
+            Assert.Equal(FirstLine.Replace("first", "standard") + Environment.NewLine, Run(standard));
         }
 
         [Fact]
