@@ -60,7 +60,7 @@ namespace ViewNzb
                             using (StreamReader reader = new StreamReader(decompressedFileStream))
                             {
 
-                                fileData = new StreamReader(decompressedFileStream).ReadToEnd();
+                                fileData = reader.ReadToEnd();
                                 printNzbInfo(files[idx].Name, showFiles, fileData);
                             }
                         }
