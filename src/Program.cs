@@ -112,10 +112,10 @@ namespace ViewNzb
                     fileNumber = x.Attributes["x-file-number"].Value;
                 }
 
-                string fileCount = "";
+                string partCount = "";
                 if (x.Attributes["x-part-count"] != null)
                 {
-                    fileCount = x.Attributes["x-part-count"].Value;
+                    partCount = x.Attributes["x-part-count"].Value;
                 }
 
                 XmlNodeList segmentList = x.SelectNodes("n:segments/n:segment", nzbNamespace);
@@ -129,7 +129,7 @@ namespace ViewNzb
                 }
                 if (showFiles)
                 {
-                    fileInfoList += "\t" + fileNumber + "\t" + fileName + "\t" + fileCount + "\t" + fileSize.ToString("N0") + "\r\n";
+                    fileInfoList += "\t" + fileNumber + "\t" + fileName + "\t" + partCount + "\t" + fileSize.ToString("N0") + "\r\n";
                 }
                 totalFileSize += fileSize;
 
